@@ -299,3 +299,96 @@ public class SecuritySettings
     [JsonPropertyName("requireSecretStorageForLiveIntegrations")]
     public bool RequireSecretStorageForLiveIntegrations { get; set; } = true;
 }
+
+public class AnimationSettings
+{
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; } = true;
+
+    /// <summary>
+    /// Stops every animation at once, whatever Enabled and Speed say.
+    /// </summary>
+    [JsonPropertyName("deadStop")]
+    public bool DeadStop { get; set; } = false;
+
+    /// <summary>
+    /// 1 is normal speed; AnimationController clamps it to 0–2.
+    /// </summary>
+    [JsonPropertyName("speed")]
+    public double Speed { get; set; } = 1.0;
+}
+
+public class SoundSettings
+{
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; } = true;
+
+    /// <summary>
+    /// From 0 to 1; SoundController clamps it to that range.
+    /// </summary>
+    [JsonPropertyName("volume")]
+    public double Volume { get; set; } = 0.5;
+}
+
+public class LoggingSettings
+{
+    /// <summary>
+    /// "Debug", "Info" or "Error"; LocalLogger treats an unknown value as "Info".
+    /// </summary>
+    [JsonPropertyName("level")]
+    public string Level { get; set; } = "Info";
+}
+
+public class StorageSettings
+{
+    /// <summary>
+    /// Path of the database file; empty by default, and the App fills it in at the first start.
+    /// </summary>
+    [JsonPropertyName("path")]
+    public string Path { get; set; } = string.Empty;
+}
+
+public class BackupSettings
+{
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; } = true;
+
+    [JsonPropertyName("keepLastN")]
+    public int KeepLastN { get; set; } = 5;
+}
+
+public class AISettings
+{
+    /// <summary>
+    /// AI is off by default, so every AI use case gets the disabled provider until it is turned on.
+    /// </summary>
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; } = false;
+
+    /// <summary>
+    /// A name AIProviderFactory knows: "local_stub_for_tests" or "openai_cloud".
+    /// </summary>
+    [JsonPropertyName("provider")]
+    public string Provider { get; set; } = "local_stub_for_tests";
+
+    [JsonPropertyName("audit")]
+    public AIAuditSettings Audit { get; set; } = new();
+
+    [JsonPropertyName("generation")]
+    public AIGenerationSettings Generation { get; set; } = new();
+}
+
+public class TwilioIntegrationSettings
+{
+    [JsonPropertyName("sms")]
+    public TwilioSmsSettings Sms { get; set; } = new();
+}
+
+public class FilterSettings
+{
+    [JsonPropertyName("tags")]
+    public TagFilterSettings Tags { get; set; } = new();
+
+    [JsonPropertyName("lastUsed")]
+    public LastUsedFilterSettings LastUsed { get; set; } = new();
+}

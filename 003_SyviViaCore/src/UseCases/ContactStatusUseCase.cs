@@ -25,7 +25,7 @@ public class ContactStatusUseCase
         
         var request = new AIRequest
         {
-            Operation = AIOperationType.GetStatus,
+            Operation = AIOperationType.SuggestStatus,
             SystemPrompt = "Du er en assistent som analyserer kontaktstatus. Gi én kort statuslinje og list eventuelle åpne saker. Hvis ingen åpne saker finnes, si det tydelig.",
             UserPrompt = $"Hva er status på denne kontakten?\n\n{contactContext}",
             ContextJson = JsonSerializer.Serialize(new { contactId = contact.Id })

@@ -46,7 +46,7 @@ public class GenerateMessageUseCase
         
         var request = new AIRequest
         {
-            Operation = AIOperationType.GenerateMessage,
+            Operation = AIOperationType.SuggestMessage,
             SystemPrompt = $"Du er en assistent som genererer {messageTypeString}.\r\nTonen skal være {toneString}.\r\n\r\nRegler:\r\n- Bruk kontaktens navn hvis passende\r\n- Ikke finn på fakta som ikke er gitt\r\n- Hold meldingen relevant og naturlig\r\n- For SMS: prioriter korthet\r\n- For e-post: inkluder passende hilsen",
             UserPrompt = $"Generer en {(messageType == MessageType.SMS ? "SMS" : "e-post")} til denne kontakten:\n\n{contactContext}" + 
                         (additionalContext != null ? $"\n\nTilleggskontekst: {additionalContext}" : ""),

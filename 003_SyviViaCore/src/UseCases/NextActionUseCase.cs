@@ -25,7 +25,7 @@ public class NextActionUseCase
         
         var request = new AIRequest
         {
-            Operation = AIOperationType.SuggestNextAction,
+            Operation = AIOperationType.SuggestNextActions,
             SystemPrompt = "Du er en assistent som foreslår neste handling for en kontakt.\r\nGi nøyaktig 3 forslag rangert fra lav risiko til høy nytte.\r\nHver forslag skal ha:\r\n- Tittel\r\n- Risikonivå (lav/middels/høy)\r\n- Kort beskrivelse\r\n\r\nIkke foreslå handlinger som krever data vi ikke har.\r\nHvis kontakten har lite data, foreslå å samle mer informasjon.",
             UserPrompt = $"Foreslå neste steg for denne kontakten:\n\n{contactContext}",
             ContextJson = JsonSerializer.Serialize(new { contactId = contact.Id })

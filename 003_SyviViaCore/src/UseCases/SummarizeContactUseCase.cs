@@ -29,7 +29,7 @@ public class SummarizeContactUseCase
 
         var request = new AIRequest
         {
-            Operation = AIOperationType.Summarize,
+            Operation = AIOperationType.SummarizeContact,
             SystemPrompt = "Du er en assistent som oppsummerer kontaktinformasjon. " +
                           "Gi en kort, punktbasert oppsummering. " +
                           "Hvis lite data finnes, si hva som mangler.",

@@ -60,3 +60,13 @@ public class UpdateContactUseCase
         };
     }
 }
+
+/// <summary>
+/// Result of updating a contact.
+/// </summary>
+public class UpdateContactResult
+{
+    public bool Success { get; set; }
+    public Contact? Contact { get; set; }
+    public List<string> Errors { get; set; } = new();
+}
