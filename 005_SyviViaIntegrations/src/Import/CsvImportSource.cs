@@ -24,7 +24,7 @@ public class CsvImportSource : IContactImportSource
 
     public Task<ImportSourceStatus> GetStatusAsync(CancellationToken ct = default)
     {
-        return Task.FromResult(ImportSourceStatus.Connected);
+        return Task.FromResult(ImportSourceStatus.Ready);
     }
 
     public Task<bool> AuthenticateAsync(CancellationToken ct = default)

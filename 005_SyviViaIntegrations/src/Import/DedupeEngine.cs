@@ -22,9 +22,9 @@ public class DedupeEngine
         // Base nøkkel på normalisert navn + primær kommunikasjonsmetode
         var normalizedName = NormalizeName(contact.FullName);
         
-        // Velg primær kommunikasjonsmetode: private email/phone først
+        // Velg primær kommunikasjonsmetode: privat e-post og mobil først
         var primaryEmail = contact.Emails
-            .OrderBy(e => e.Type == EmailType.Private ? 0 : 1)
+            .OrderBy(e => e.Type == EmailType.Personal ? 0 : 1)
             .FirstOrDefault();
 
         // Bygg nøkkel: navn + email/phone/none
@@ -40,7 +40,7 @@ public class DedupeEngine
         // Phone is used only when the contact has no e-mail at all. A contact with an e-mail and a
         // phone never gets a phone-based dedupe key.
         var primaryPhone = contact.Phones
-            .OrderBy(p => p.Type == PhoneType.Private ? 0 : 1)
+            .OrderBy(p => p.Type == PhoneType.Mobile ? 0 : 1)
             .FirstOrDefault();
         
         if (primaryPhone != null)

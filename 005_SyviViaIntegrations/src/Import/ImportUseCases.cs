@@ -146,9 +146,9 @@ public class ImportUseCases
 
         // Sjekk om alle duplikater har fått bruker-valg
         var undecidedDuplicates = session.Duplicates.Where(d => d.UserAction == DuplicateAction.NotDecided).ToList();
-        // An undecided entry is rejected only in AskUser mode. In other modes it falls through to
+        // An undecided entry is rejected only in RequireUserChoice mode. In other modes it falls through to
         // the global strategy below.
-        if (undecidedDuplicates.Count > 0 && _settings.DedupeMode == DedupeMode.AskUser)
+        if (undecidedDuplicates.Count > 0 && _settings.DedupeMode == DedupeMode.RequireUserChoice)
             return ImportResult.Failed($"{undecidedDuplicates.Count} duplikater mangler brukervalg");
 
         var imported = new List<Contact>();
@@ -232,7 +232,7 @@ public class ImportUseCases
                 if (_settings.DedupeMode == DedupeMode.SkipDuplicates)
                 {
                     // For NotDecided, a DedupeMode other than SkipDuplicates or ImportAll
-                    // (including AskUser) leaves the contact untouched and uncounted.
+                    // (including RequireUserChoice) leaves the contact untouched and uncounted.
                     skipped.Add(dup.ImportedContact);
                 }
                 else if (_settings.DedupeMode == DedupeMode.ImportAll)

@@ -16,11 +16,16 @@ public class TwilioClient : ITwilioClient
 {
     private readonly TwilioSettings _settings;
     private readonly Action<string>? _logger;
+    private readonly HttpClient? _httpClient;
 
-    public TwilioClient(TwilioSettings settings, Action<string>? logger = null)
+    /// <summary>
+    /// An HttpClient handed in is used for live sends; without one, each live send makes its own.
+    /// </summary>
+    public TwilioClient(TwilioSettings settings, Action<string>? logger = null, HttpClient? httpClient = null)
     {
         _settings = settings;
         _logger = logger;
+        _httpClient = httpClient;
     }
 
     /// <summary>
@@ -118,7 +123,8 @@ public class TwilioClient : ITwilioClient
         _logger?.Invoke($"[Twilio DEBUG] To: {toNumber}");
         _logger?.Invoke($"[Twilio DEBUG] Message length: {message.Length}");
 
-        using var client = new HttpClient();
+        using var ownClient = _httpClient == null ? new HttpClient() : null;
+        var client = _httpClient ?? ownClient!;
 
         // HTTP Basic auth expects base64 of "AccountSid:AuthToken"; the colon separates the two
         // parts.
