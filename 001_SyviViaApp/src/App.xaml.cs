@@ -199,7 +199,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         // Opprett backup ved avslutning hvis aktivert
-        if (Settings.Data.Backup.Enabled && BackupService != null)
+        if (Settings?.Data.Backup.Enabled == true && BackupService != null)
         {
             try
             {
@@ -209,11 +209,11 @@ public partial class App : Application
             }
             catch (Exception ex)
             {
-                Logger.Error("Feil ved backup", ex);
+                Logger?.Error("Feil ved backup", ex);
             }
         }
 
-        Logger.Info("SyviVia avsluttes.");
+        Logger?.Info("SyviVia avsluttes.");
         base.OnExit(e);
     }
 

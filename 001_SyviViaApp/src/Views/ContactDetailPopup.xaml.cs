@@ -322,23 +322,23 @@ namespace SyviVia.App.Views
         /// </summary>
         private static string GetPhoneTypeLabel(PhoneType type) => type switch
         {
-            PhoneType.Mobil => "Mobil",
-            PhoneType.Jobb => "Jobb",
-            PhoneType.Hjem => "Hjem",
+            PhoneType.Mobile => "Mobil",
+            PhoneType.Work => "Jobb",
+            PhoneType.Home => "Hjem",
             _ => "Annet"
         };
 
         private static string GetEmailTypeLabel(EmailType type) => type switch
         {
-            EmailType.Jobb => "Jobb",
-            EmailType.Privat => "Privat",
+            EmailType.Work => "Jobb",
+            EmailType.Personal => "Privat",
             _ => "Annet"
         };
 
         private static string GetAddressTypeLabel(AddressType type) => type switch
         {
-            AddressType.Jobb => "Jobb",
-            AddressType.Hjem => "Hjem",
+            AddressType.Work => "Jobb",
+            AddressType.Home => "Hjem",
             _ => "Annet"
         };
 

@@ -189,6 +189,17 @@ public partial class ContactWindow : Window
             // object that has neither.
             contact.Id = _existingContact.Id;
             contact.CreatedUtc = _existingContact.CreatedUtc;
+            // The form shows only the first phone and e-mail and none of the fields below, so these
+            // are carried over from the loaded contact instead of being dropped.
+            var kept = _existingContact.Clone();
+            contact.IsFavorite = kept.IsFavorite;
+            contact.OrganizationNumber = kept.OrganizationNumber;
+            contact.Birthday = kept.Birthday;
+            contact.LastUsedUtc = kept.LastUsedUtc;
+            contact.Tags = kept.Tags;
+            contact.Addresses = kept.Addresses;
+            contact.Phones.AddRange(kept.Phones.Skip(1));
+            contact.Emails.AddRange(kept.Emails.Skip(1));
 
             var result = await new UpdateContactUseCase(App.ContactRepository).ExecuteAsync(contact);
 

@@ -1,9 +1,12 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Reflection;
 using System.Windows;
+using System.Windows.Controls;
 using SyviVia.Core.Contracts;
 using SyviVia.Core.Domain;
 using SyviVia.Integrations.Import;
+using MatchType = SyviVia.Integrations.Import.MatchType;
 
 namespace SyviVia.App.Views;
 
@@ -16,6 +19,22 @@ public partial class ImportWizardWindow : Window
     private string? _selectedFilePath;
     private ImportSession? _session;
     private readonly ImportUseCases _importUseCases;
+    private readonly List<(PropertyInfo Property, ComboBox Box)> _mappingBoxes = new();
+
+    /// <summary>
+    /// The contact fields offered in step 2, each with the CsvFieldMapping property it sets.
+    /// </summary>
+    private static readonly (string Label, PropertyInfo Property)[] MappingFields = new[]
+    {
+        ("Fullt navn", nameof(CsvFieldMapping.FullNameColumn)), ("Fornavn", nameof(CsvFieldMapping.FirstNameColumn)),
+        ("Etternavn", nameof(CsvFieldMapping.LastNameColumn)), ("Firma", nameof(CsvFieldMapping.CompanyColumn)),
+        ("Stilling", nameof(CsvFieldMapping.RoleColumn)), ("E-post", nameof(CsvFieldMapping.EmailColumn)),
+        ("E-post jobb", nameof(CsvFieldMapping.WorkEmailColumn)), ("Telefon", nameof(CsvFieldMapping.PhoneColumn)),
+        ("Mobil", nameof(CsvFieldMapping.MobilePhoneColumn)), ("Telefon jobb", nameof(CsvFieldMapping.WorkPhoneColumn)),
+        ("Adresse", nameof(CsvFieldMapping.AddressColumn)), ("Poststed", nameof(CsvFieldMapping.CityColumn)),
+        ("Postnummer", nameof(CsvFieldMapping.PostalCodeColumn)), ("Land", nameof(CsvFieldMapping.CountryColumn)),
+        ("Tagger", nameof(CsvFieldMapping.TagsColumn))
+    }.Select(f => (f.Item1, typeof(CsvFieldMapping).GetProperty(f.Item2)!)).ToArray();
     
     public ObservableCollection<ContactPreviewItem> PreviewItems { get; } = new();
     public ObservableCollection<DuplicateItem> DuplicateItems { get; } = new();
@@ -117,8 +136,8 @@ public partial class ImportWizardWindow : Window
     private void UpdateImportButtonState()
     {
         // All duplicates must have an action selected
-        var allDecided = DuplicateItems.All(d => d.SelectedAction != DuplicateAction.Undecided);
-        // Every duplicate needs an action other than Undecided before import can start. An empty
+        var allDecided = DuplicateItems.All(d => d.SelectedAction != DuplicateAction.NotDecided);
+        // Every duplicate needs an action other than NotDecided before import can start. An empty
         // list counts as decided.
         ImportButton.IsEnabled = allDecided || DuplicateItems.Count == 0;
     }
@@ -198,6 +217,7 @@ public partial class ImportWizardWindow : Window
                 // preview at once.
                 if (ext == ".csv")
                 {
+                    if (!FillMappingList()) return;
                     _currentStep = 2;
                 }
                 else
@@ -262,7 +282,7 @@ public partial class ImportWizardWindow : Window
             if (match != null)
             {
                 match.UserAction = item.SelectedAction;
-                if (item.SelectedAction == DuplicateAction.Merge || item.SelectedAction == DuplicateAction.MergePreferIncoming)
+                if (item.SelectedAction == DuplicateAction.Merge || item.SelectedAction == DuplicateAction.Replace)
                 {
                     // A merge always targets the first existing match, which is the same contact
                     // shown as "Eksisterende" in the duplicate list. If there are no existing
@@ -302,7 +322,10 @@ public partial class ImportWizardWindow : Window
         
         try
         {
-            _session = await _importUseCases.StartImportAsync(_selectedFilePath);
+            // A CSV file is read with the mapping chosen in step 2; other files need none.
+            _session = Path.GetExtension(_selectedFilePath).ToLowerInvariant() == ".csv"
+                ? await _importUseCases.StartCsvImportWithMappingAsync(_selectedFilePath, BuildMapping())
+                : await _importUseCases.StartImportAsync(_selectedFilePath);
             
             // On a reported error the preview list and count are left as they were, and the
             // message box tells the user why.
@@ -342,11 +365,54 @@ public partial class ImportWizardWindow : Window
         }
     }
     
+    /// <summary>
+    /// Fills step 2 with one row per contact field, each offering the file's columns with
+    /// CsvImportSource.SuggestMapping's choice selected. Returns false when the file can't be read.
+    /// </summary>
+    private bool FillMappingList()
+    {
+        List<string> headers;
+        try
+        {
+            headers = CsvImportSource.ParseCsvLine(File.ReadLines(_selectedFilePath!).FirstOrDefault() ?? "");
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Feil ved lesing av fil: {ex.Message}", "Importfeil",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
+        }
+
+        var suggested = CsvImportSource.SuggestMapping(headers);
+        var choices = new[] { "(ikke i bruk)" }.Concat(headers).ToList();
+        MappingList.Items.Clear();
+        _mappingBoxes.Clear();
+        foreach (var (label, property) in MappingFields)
+        {
+            // Index 0 is "not used", so column i sits at index i + 1.
+            var box = new ComboBox { ItemsSource = choices, SelectedIndex = ((int?)property.GetValue(suggested) ?? -1) + 1, MinWidth = 220 };
+            _mappingBoxes.Add((property, box));
+            var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+            row.Children.Add(new TextBlock { Text = label, Width = 140, VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(box);
+            MappingList.Items.Add(row);
+        }
+        return true;
+    }
+
+    private CsvFieldMapping BuildMapping()
+    {
+        var mapping = new CsvFieldMapping();
+        foreach (var (property, box) in _mappingBoxes)
+            property.SetValue(mapping, box.SelectedIndex > 0 ? box.SelectedIndex - 1 : null);
+        return mapping;
+    }
+
     private void LoadDuplicates()
     {
         if (_session == null) return;
         
-        // Every load resets all choices to Undecided, so returning to step 4 means choosing each
+        // Every load resets all choices to NotDecided, so returning to step 4 means choosing each
         // action again.
         DuplicateItems.Clear();
         foreach (var dup in _session.Duplicates)
@@ -361,7 +427,7 @@ public partial class ImportWizardWindow : Window
                 ImportedEmail = dup.ImportedContact.Contact.Emails.FirstOrDefault()?.Address ?? "(ingen e-post)",
                 ExistingName = existing?.FullName ?? "",
                 ExistingEmail = existing?.Emails.FirstOrDefault()?.Address ?? "(ingen e-post)",
-                SelectedAction = DuplicateAction.Undecided,
+                SelectedAction = DuplicateAction.NotDecided,
                 MatchType = dup.MatchType,
                 Confidence = dup.Confidence
             });
