@@ -75,9 +75,10 @@ public class ImportTests : IDisposable
             "EMAIL;TYPE=HOME:kari@hjem.example\r\nADR;TYPE=HOME:;H0101;Storgata 1;Oslo;;0155;Norge\r\nTITLE:Leder\\, salg\r\n" +
             "CATEGORIES:kunde,oslo\\,sentrum,Kunde\r\nBDAY:1980-05-17\r\nEND:VCARD\r\n" +
             "BEGIN:VCARD\r\nVERSION:2.1\r\nFN;CHARSET=UTF-8;ENCODING=QUOTED-PRINTABLE:Bj=C3=B8rn =\r\nS=C3=A6ther\r\nTEL;CELL:+4791234567\r\nBDAY:ukjent\r\nEND:VCARD\r\n" +
-            "BEGIN:VCARD\r\nVERSION:3.0\r\nNOTE:uten navn\r\nEND:VCARD\r\n");
+            "BEGIN:VCARD\r\nVERSION:3.0\r\nNOTE:uten navn\r\nEND:VCARD\r\n" +
+            "BEGIN:VCARD\r\nVERSION:4.0\r\nFN:Uten År\r\nBDAY:--0517\r\nEND:VCARD\r\n");
 
-        Assert.Equal(2, cards.Count);
+        Assert.Equal(3, cards.Count);
         var kari = cards[0].Contact;
         Assert.Equal("Kari Nordmann", kari.FullName);
         Assert.Equal(new[] { (PhoneType.Work, "22334455"), (PhoneType.Home, "+4722000000") }, kari.Phones.Select(p => (p.Type, p.Number)));
@@ -93,6 +94,7 @@ public class ImportTests : IDisposable
         Assert.Equal("Bjørn Sæther", bjorn.Contact.FullName);
         Assert.Equal(PhoneType.Mobile, bjorn.Contact.Phones[0].Type);
         Assert.Equal(new List<string> { "Ugyldig fødselsdato: ukjent" }, bjorn.Warnings);
+        Assert.Equal(new DateTime(1, 5, 17), cards[2].Contact.Birthday);
     }
 
     private async Task<(ImportUseCases UseCases, ImportSession Session)> StartCsvAsync(ImportSettings? settings = null)

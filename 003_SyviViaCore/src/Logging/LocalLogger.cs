@@ -29,11 +29,6 @@ public class LocalLogger
     }
 
     /// <summary>
-    /// Gets the log file path.
-    /// </summary>
-    public string LogFilePath => _logFilePath;
-
-    /// <summary>
     /// Takes "Debug", "Info" or "Error" in any case; any other value sets "Info".
     /// </summary>
     public void SetLevel(string level)

@@ -236,7 +236,9 @@ public class VCardImportSource : IContactImportSource
                 case "BDAY":
                     if (DateTime.TryParseExact(value.Trim(), BirthdayFormats, CultureInfo.InvariantCulture,
                             DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var birthday))
-                        contact.Birthday = birthday.Date;
+                        // A date without a year ("--MMdd") gets year 1, which the app shows as an
+                        // unknown year.
+                        contact.Birthday = value.TrimStart().StartsWith("--") ? new DateTime(1, birthday.Month, birthday.Day) : birthday.Date;
                     else
                         warnings.Add($"Ugyldig fødselsdato: {value}");
                     break;
