@@ -6,7 +6,6 @@ namespace SyviVia.Core.Services;
 public class AttachmentStorageService
 {
     private readonly string _root;
-    private readonly long _maxFileSizeBytes;
     private readonly int _maxFileSizeMb;
     private readonly HashSet<string> _allowedExtensions;
 
@@ -32,7 +31,6 @@ public class AttachmentStorageService
         _root = Path.GetFullPath(root.Replace("{AppData}",
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)));
         _maxFileSizeMb = maxFileSizeMb;
-        _maxFileSizeBytes = maxFileSizeMb * 1024L * 1024L;
         _allowedExtensions = new HashSet<string>(allowedExtensions, StringComparer.OrdinalIgnoreCase);
     }
 
@@ -50,7 +48,7 @@ public class AttachmentStorageService
             return StoreFileResult.Failed($"Filtypen '{extension}' er ikke tillatt.");
 
         var size = new FileInfo(sourcePath).Length;
-        if (size > _maxFileSizeBytes)
+        if (size > _maxFileSizeMb * 1024L * 1024L)
             return StoreFileResult.Failed($"Filen er for stor. Maks størrelse er {_maxFileSizeMb} MB.");
 
         var directory = Path.Combine(_root, contactId.ToString());
