@@ -2,9 +2,11 @@ using System;
 using System.CodeDom.Compiler;
 using System.IO;
 using System.Windows;
+using Microsoft.Data.Sqlite;
 using SyviVia.Core.Contracts;
 using SyviVia.Core.Logging;
 using SyviVia.Core.Settings;
+using SyviVia.Core.Telemetry;
 using SyviVia.Data.Sqlite;
 using SyviVia.Core.Services;
 using SyviVia.AI.Services;
@@ -73,8 +75,14 @@ public partial class App : Application
     /// </summary>
     private static string _databasePath = null!;
 
+    /// <summary>
+    /// Writes timings only when telemetry is enabled; disposed on exit so its queue is written.
+    /// </summary>
+    private static PerformanceLogger? _performanceLogger;
+
     protected override void OnStartup(StartupEventArgs e)
     {
+        var startupTimer = System.Diagnostics.Stopwatch.StartNew();
         try
         {
             // Runs before everything else, so StartupUri navigation is queued before the services
@@ -86,6 +94,7 @@ public partial class App : Application
             // Settings must be loaded first because every later step, including the logger level
             // and the database path, reads from it.
             Settings = SettingsService.Load();
+            _performanceLogger = new PerformanceLogger(SettingsService.GetDefaultSettingsDirectory(), Settings.Telemetry.Enabled);
 
             // Sett databasebane basert på settings
             if (string.IsNullOrEmpty(Settings.Data.Storage.Path))
@@ -126,6 +135,7 @@ public partial class App : Application
                 BackupService = new DatabaseBackupService(_databasePath, Settings.Data.Backup.KeepLastN);
             }
 
+            _performanceLogger.LogStartup(startupTimer.ElapsedMilliseconds);
             Logger.Info("SyviVia initialisert.");
         }
         catch (Exception ex)
@@ -137,6 +147,9 @@ public partial class App : Application
                 "SyviVia Feil",
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
+            // WPF navigates to StartupUri after OnStartup returns; cancelling it keeps MainWindow
+            // from loading on the missing services.
+            Navigating += (_, args) => args.Cancel = true;
             Shutdown(1);
         }
     }
@@ -204,6 +217,8 @@ public partial class App : Application
             try
             {
                 // Failures are logged and swallowed so a broken backup never blocks shutdown.
+                // Pooled connections keep the database file open, which makes the copy fail on Windows.
+                SqliteConnection.ClearAllPools();
                 BackupService.CreateBackup();
                 Logger.Info("Backup opprettet ved avslutning.");
             }
@@ -214,6 +229,7 @@ public partial class App : Application
         }
 
         Logger?.Info("SyviVia avsluttes.");
+        _performanceLogger?.Dispose();
         base.OnExit(e);
     }
 

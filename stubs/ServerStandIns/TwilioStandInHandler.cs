@@ -5,6 +5,8 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Web;
 
@@ -81,6 +83,11 @@ public class TwilioStandInHandler : HttpMessageHandler
     private static HttpResponseMessage Error(HttpStatusCode status, int code, string message) =>
         Json(status, new JsonObject { ["code"] = code, ["message"] = message, ["status"] = (int)status });
 
+    /// <summary>
+    /// Leaves apostrophes unescaped, as the server writes them: TwilioClient reads "message" with a regex.
+    /// </summary>
+    private static readonly JsonSerializerOptions PlainText = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     private static HttpResponseMessage Json(HttpStatusCode status, JsonNode body) =>
-        new(status) { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
+        new(status) { Content = new StringContent(body.ToJsonString(PlainText), Encoding.UTF8, "application/json") };
 }

@@ -85,6 +85,10 @@ public partial class AboutWindow : Window
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         base.OnMouseLeftButtonDown(e);
+        // DragMove would swallow the button-up, so a press on a link (the hand cursor) is left to
+        // its MouseLeftButtonUp handler.
+        for (var element = e.OriginalSource as FrameworkElement; element != null; element = element.Parent as FrameworkElement)
+            if (element.Cursor == Cursors.Hand) return;
         // DragMove throws unless the left button is currently pressed.
         if (e.ButtonState == MouseButtonState.Pressed)
         {

@@ -90,7 +90,15 @@ public partial class AttachmentPanel : UserControl
         // for it, as AboutWindow opens its links.
         if (attachment.MimeType.StartsWith("image/"))
         {
-            new ImagePreviewWindow(attachment.StoredPath, attachment.OriginalFilename) { Owner = Window.GetWindow(this) }.ShowDialog();
+            try
+            {
+                new ImagePreviewWindow(attachment.StoredPath, attachment.OriginalFilename) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
+            catch (InvalidOperationException)
+            {
+                // The preview has shown its own message and closed itself in its constructor,
+                // so it can't be shown.
+            }
             return;
         }
 

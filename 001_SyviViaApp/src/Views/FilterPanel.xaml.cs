@@ -98,10 +98,8 @@ namespace SyviVia.App.Views
             var allRadio = new RadioButton { Content = "Alle", IsChecked = _currentFilter.TagsMatchMode == TagMatchMode.All, Foreground = System.Windows.Media.Brushes.White, Margin = new Thickness(0, 0, 8, 0) };
             var anyRadio = new RadioButton { Content = "Noen", IsChecked = _currentFilter.TagsMatchMode == TagMatchMode.Any, Foreground = System.Windows.Media.Brushes.White };
             
-            // Changing the match mode alone raises no FilterChanged; it only takes effect with the
-            // next tag change or other filter event.
-            allRadio.Checked += (s, ev) => _currentFilter.TagsMatchMode = TagMatchMode.All;
-            anyRadio.Checked += (s, ev) => _currentFilter.TagsMatchMode = TagMatchMode.Any;
+            allRadio.Checked += (s, ev) => { _currentFilter.TagsMatchMode = TagMatchMode.All; OnFilterChanged(); };
+            anyRadio.Checked += (s, ev) => { _currentFilter.TagsMatchMode = TagMatchMode.Any; OnFilterChanged(); };
             
             matchModePanel.Children.Add(allRadio);
             matchModePanel.Children.Add(anyRadio);

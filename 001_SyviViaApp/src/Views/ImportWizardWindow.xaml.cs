@@ -431,6 +431,8 @@ public partial class ImportWizardWindow : Window
                 MatchType = dup.MatchType,
                 Confidence = dup.Confidence
             });
+            // A choice in the row's combo box re-checks the Import button.
+            DuplicateItems[^1].PropertyChanged += (_, _) => UpdateImportButtonState();
         }
         
         DuplicateCount.Text = $"{DuplicateItems.Count} mulige duplikater funnet";

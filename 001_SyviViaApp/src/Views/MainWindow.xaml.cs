@@ -116,6 +116,7 @@ public partial class MainWindow : Window
 
         // The opened copy carries the new last-used time.
         _contacts[_contacts.FindIndex(c => c.Id == contact.Id)] = result.Contact;
+        _selected = result.Contact;
         Card.BindContact(result.Contact);
         DetailPopup.ShowContact(result.Contact);
     }
@@ -168,8 +169,9 @@ public partial class MainWindow : Window
 
     private async void ImportButton_Click(object sender, RoutedEventArgs e)
     {
-        if (new ImportWizardWindow { Owner = this }.ShowDialog() == true)
-            await LoadContactsAsync();
+        // The wizard may be closed from its title bar after the import, so reload however it closes.
+        new ImportWizardWindow { Owner = this }.ShowDialog();
+        await LoadContactsAsync();
     }
 
     private void AboutButton_Click(object sender, RoutedEventArgs e)
