@@ -90,15 +90,7 @@ public partial class AttachmentPanel : UserControl
         // for it, as AboutWindow opens its links.
         if (attachment.MimeType.StartsWith("image/"))
         {
-            try
-            {
-                new ImagePreviewWindow(attachment.StoredPath, attachment.OriginalFilename) { Owner = Window.GetWindow(this) }.ShowDialog();
-            }
-            catch (InvalidOperationException)
-            {
-                // The preview has shown its own message and closed itself in its constructor,
-                // so it can't be shown.
-            }
+            new ImagePreviewWindow(attachment.StoredPath, attachment.OriginalFilename) { Owner = Window.GetWindow(this) }.ShowDialog();
             return;
         }
 

@@ -310,10 +310,12 @@ namespace SyviVia.App.Views
             // becomes 28 February in a non-leap year, so the DateTime constructor does not throw.
             var day = Math.Min(birthday.Day, DateTime.DaysInMonth(today.Year, birthday.Month));
             var nextBday = new DateTime(today.Year, birthday.Month, day);
-            // A birthday earlier in the year moves to next year. A birthday today stays as is and
-            // gives 0, which is shown as "I DAG!". Example: today 1 March, birthday 28 February,
-            // so next is 28 February next year, 364 or 365 days away.
-            if (nextBday < today) nextBday = nextBday.AddYears(1);
+            // A birthday earlier in the year moves to next year, clamped to that year's month, so
+            // a 29 February birthday falls on the 29th when next year is a leap year. A birthday
+            // today stays as is and gives 0, which is shown as "I DAG!". Example: today 1 March,
+            // birthday 28 February, so next is 28 February next year, 364 or 365 days away.
+            if (nextBday < today)
+                nextBday = new DateTime(today.Year + 1, birthday.Month, Math.Min(birthday.Day, DateTime.DaysInMonth(today.Year + 1, birthday.Month)));
             return (nextBday - today).Days;
         }
 

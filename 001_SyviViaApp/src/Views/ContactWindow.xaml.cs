@@ -127,9 +127,17 @@ public partial class ContactWindow : Window
             // The chosen file is copied so the contact does not depend on the original staying in
             // place.
             File.Copy(dialog.FileName, destPath, overwrite: true);
+            LoadPhotoPreview(destPath);
+            // A file that can't be decoded leaves no preview; it is not taken as the photo, and the
+            // photo chosen before stays and is shown again.
+            if (ProfilePhotoPreview.Source == null)
+            {
+                MessageBox.Show("Filen kunne ikke leses som et bilde.", "Feil", MessageBoxButton.OK, MessageBoxImage.Error);
+                if (_selectedPhotoPath != null) LoadPhotoPreview(_selectedPhotoPath);
+                return;
+            }
             _selectedPhotoPath = destPath;
             _photoRemoved = false;
-            LoadPhotoPreview(destPath);
             App.Logger.Info("Profilbilde valgt for kontakt");
         }
         catch (Exception ex)

@@ -13,7 +13,7 @@ namespace SyviVia.App.Views
     {
         /// <summary>
         /// Working copy mutated in place by every pop-up and chip; outside code only ever receives
-        /// clones of it, via CurrentFilter's reference or FilterChanged.
+        /// clones of it, via CurrentFilter or FilterChanged.
         /// </summary>
         private FilterState _currentFilter = new();
         private IReadOnlyList<string> _availableTags = Array.Empty<string>();
@@ -28,7 +28,7 @@ namespace SyviVia.App.Views
         /// </summary>
         public event EventHandler<FilterState>? FilterChanged;
 
-        public FilterState CurrentFilter => _currentFilter;
+        public FilterState CurrentFilter => _currentFilter.Clone();
 
         public FilterPanel()
         {

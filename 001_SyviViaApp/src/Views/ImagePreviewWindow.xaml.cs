@@ -28,11 +28,13 @@ namespace SyviVia.App.Views
         {
             try
             {
-                // Missing files are reported and the window is closed before any bitmap is made.
+                // Missing files are reported before any bitmap is made, and the window closes as
+                // soon as the caller shows it; closing here in the constructor would make that
+                // Show or ShowDialog throw.
                 if (!File.Exists(imagePath))
                 {
                     MessageBox.Show("Filen finnes ikke.", "Feil", MessageBoxButton.OK, MessageBoxImage.Error);
-                    Close();
+                    Loaded += (s, e) => Close();
                     return;
                 }
 
@@ -56,7 +58,7 @@ namespace SyviVia.App.Views
             catch (Exception ex)
             {
                 MessageBox.Show($"Kunne ikke laste bilde: {ex.Message}", "Feil", MessageBoxButton.OK, MessageBoxImage.Error);
-                Close();
+                Loaded += (s, e) => Close();
             }
         }
 

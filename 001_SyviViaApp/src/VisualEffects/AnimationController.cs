@@ -13,6 +13,11 @@ public class AnimationController : IAnimationController
 {
     private readonly Func<AnimationSettings> _getSettings;
     private readonly ISoundController? _soundController;
+    /// <summary>
+    /// How to finish the call still animating each object's property. BeginAnimation replaces a
+    /// running animation without raising its Completed, so the replaced call is finished here.
+    /// </summary>
+    private readonly Dictionary<(DependencyObject, DependencyProperty), Action> _running = new();
     
     public AnimationController(Func<AnimationSettings> getSettings, ISoundController? soundController = null)
     {
@@ -85,6 +90,11 @@ public class AnimationController : IAnimationController
             element.RenderTransformOrigin = new Point(0.5, 0.5);
             
             var halfDuration = new Duration(TimeSpan.FromMilliseconds(duration.TotalMilliseconds / 2));
+            var finish = Track(transform, ScaleTransform.ScaleXProperty, () =>
+            {
+                onComplete?.Invoke();
+                tcs.TrySetResult(true);
+            });
             
             // First half: scale down (flip closing)
             var scaleDown = new DoubleAnimation(1, 0, halfDuration)
@@ -96,17 +106,15 @@ public class AnimationController : IAnimationController
             // fully to 0 before opening again.
             scaleDown.Completed += (_, _) =>
             {
+                // A flip finished by a newer one must not start its second half.
+                if (tcs.Task.IsCompleted) return;
                 // Second half: scale up (flip opening)
                 var scaleUp = new DoubleAnimation(0, 1, halfDuration)
                 {
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
                 };
                 
-                scaleUp.Completed += (_, _) =>
-                {
-                    onComplete?.Invoke();
-                    tcs.TrySetResult(true);
-                };
+                scaleUp.Completed += (_, _) => finish();
                 
                 transform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleUp);
             };
@@ -132,7 +140,10 @@ public class AnimationController : IAnimationController
             await element.Dispatcher.InvokeAsync(() =>
             {
                 // Setting Opacity locally does not override an opacity animation still holding the
-                // property, as in the highlight pulse.
+                // property, as in the highlight pulse, so that animation is finished and removed
+                // first.
+                Track(element, UIElement.OpacityProperty, () => { })();
+                element.BeginAnimation(UIElement.OpacityProperty, null);
                 element.Opacity = toOpacity;
             });
             return;
@@ -147,7 +158,8 @@ public class AnimationController : IAnimationController
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseInOut }
             };
             
-            animation.Completed += (_, _) => tcs.TrySetResult(true);
+            var finish = Track(element, UIElement.OpacityProperty, () => tcs.TrySetResult(true));
+            animation.Completed += (_, _) => finish();
             element.BeginAnimation(UIElement.OpacityProperty, animation);
         });
         
@@ -178,7 +190,8 @@ public class AnimationController : IAnimationController
                 AutoReverse = true
             };
             
-            pulse.Completed += (_, _) => tcs.TrySetResult(true);
+            var finish = Track(element, UIElement.OpacityProperty, () => tcs.TrySetResult(true));
+            pulse.Completed += (_, _) => finish();
             element.BeginAnimation(UIElement.OpacityProperty, pulse);
         });
         
@@ -217,12 +230,36 @@ public class AnimationController : IAnimationController
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
             };
             
-            bounce.Completed += (_, _) => tcs.TrySetResult(true);
+            // ScaleX stands for both axes: every flip and bounce animates it.
+            var finish = Track(transform, ScaleTransform.ScaleXProperty, () => tcs.TrySetResult(true));
+            bounce.Completed += (_, _) => finish();
             // The same animation drives both axes so the element scales uniformly.
             transform.BeginAnimation(ScaleTransform.ScaleXProperty, bounce);
             transform.BeginAnimation(ScaleTransform.ScaleYProperty, bounce);
         });
         
         await tcs.Task;
+    }
+
+    /// <summary>
+    /// Finishes the call still animating the property, then records <paramref name="complete"/>
+    /// as this call's finish. The returned action runs it once, whether its animation completes
+    /// or a later call replaces it.
+    /// </summary>
+    private Action Track(DependencyObject target, DependencyProperty property, Action complete)
+    {
+        var key = (target, property);
+        if (_running.Remove(key, out var replaced)) replaced();
+        var done = false;
+        Action finish = null!;
+        finish = () =>
+        {
+            if (done) return;
+            done = true;
+            if (_running.TryGetValue(key, out var current) && current == finish) _running.Remove(key);
+            complete();
+        };
+        _running[key] = finish;
+        return finish;
     }
 }

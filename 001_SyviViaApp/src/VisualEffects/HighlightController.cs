@@ -37,9 +37,9 @@ public class HighlightController : IHighlightController
         // during the delay.
         _activeHighlights.Add(new WeakReference<UIElement>(element));
         
-        // The async lambda makes InvokeAsync return once the first await is reached, so this
-        // method returns before the delay and clear have finished.
-        await element.Dispatcher.InvokeAsync(async () =>
+        // InvokeAsync returns the async lambda's task once its first await is reached; awaiting
+        // that task as well makes this method finish only after the delay and clear.
+        await await element.Dispatcher.InvokeAsync(async () =>
         {
             // Fade to 60%
             var fadeTo60 = new DoubleAnimation

@@ -16,7 +16,7 @@ public class PreviewController : IPreviewController
     /// Keys are new WeakReference instances, which compare by reference, so lookup must scan and
     /// compare targets.
     /// </summary>
-    private readonly Dictionary<WeakReference<UIElement>, DropShadowEffect?> _originalShadows = [];
+    private readonly Dictionary<WeakReference<UIElement>, Effect?> _originalShadows = [];
     
     public PreviewController(Func<AnimationSettings> getSettings)
     {
@@ -47,10 +47,10 @@ public class PreviewController : IPreviewController
         
         element.Dispatcher.Invoke(() =>
         {
-            var wr = new WeakReference<UIElement>(element);
-            // Applying a shadow twice to the same element adds a second entry, and the second
-            // records the first applied shadow as the original.
-            _originalShadows[wr] = element.Effect as DropShadowEffect;
+            // Applying a shadow twice to the same element keeps the original recorded by the
+            // first, whatever kind of effect it was, not the applied shadow.
+            if (!_originalShadows.Keys.Any(wr => wr.TryGetTarget(out var e) && ReferenceEquals(e, element)))
+                _originalShadows[new WeakReference<UIElement>(element)] = element.Effect;
             
             var shadow = new DropShadowEffect
             {
@@ -75,12 +75,9 @@ public class PreviewController : IPreviewController
             var match = _originalShadows.Keys.FirstOrDefault(wr => 
                 wr.TryGetTarget(out var e) && ReferenceEquals(e, element));
             
-            // Only one entry is removed per call; without a recorded entry any effect on the
-            // element is cleared.
+            // Without a recorded entry any effect on the element is cleared.
             if (match != null && _originalShadows.TryGetValue(match, out var original))
             {
-                // A non-DropShadow effect that was present before is stored as null, so it is not
-                // restored here.
                 element.Effect = original;
                 _originalShadows.Remove(match);
             }

@@ -123,8 +123,9 @@ public class SoundController : ISoundController
             }
             
             // The field holds only the latest player; each call creates a new one, so overlapping
-            // sounds can play at once.
+            // sounds can play at once, and each closes itself when its sound ends.
             _mediaPlayer = new System.Windows.Media.MediaPlayer();
+            _mediaPlayer.MediaEnded += (player, _) => ((System.Windows.Media.MediaPlayer)player!).Close();
             _mediaPlayer.Open(new Uri(filePath, UriKind.Absolute));
             // Volume is clamped to 0–1, the range MediaPlayer accepts.
             _mediaPlayer.Volume = Volume;

@@ -99,5 +99,7 @@ public class VisualEffectsContainer
     public bool AllEffectsDisabled =>
         !Animation.IsEnabled &&
         !Sound.IsEnabled &&
+        !Highlight.IsEnabled &&
+        !Preview.IsEnabled &&
         Animation.IsDeadStop;
 }

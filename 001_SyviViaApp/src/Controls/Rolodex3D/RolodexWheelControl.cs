@@ -37,6 +37,11 @@ public class RolodexWheelControl : UserControl
     private DateTime _lastUpdateTime;
     private const double MomentumFriction = 0.95;
     private const double SnapDuration = 0.3; // seconds
+    /// <summary>
+    /// The latest snap's clock, the only one that may move the wheel; a press clears it so a drag
+    /// is not overwritten by a snap still running.
+    /// </summary>
+    private AnimationClock? _snapClock;
 
     /// <summary>
     /// Event raised when a contact is selected (centered).
@@ -174,14 +179,14 @@ public class RolodexWheelControl : UserControl
         // still returns null because the card list is empty.
         if (contactList.Count == 0) return;
         
-        // Calculate card spacing
-        var angleStep = CardSpacing;
+        // Calculate card spacing: more than 24 cards share the full circle, so none overlap.
+        var angleStep = Math.Min(CardSpacing, 360.0 / contactList.Count);
         
         // Create card visuals
         for (int i = 0; i < contactList.Count; i++)
         {
             // Card i sits at i × 15 degrees on the wheel. For example, index 3 sits at 45°, and 24
-            // contacts span a full 360°.
+            // contacts span a full 360°; with 36 contacts the step is 10°.
             var card = new RolodexCard3D(contactList[i], i * angleStep);
             _cards.Add(card);
             _viewport.Children.Add(card.Visual);
@@ -336,11 +341,12 @@ public class RolodexWheelControl : UserControl
         };
         
         var clock = animation.CreateClock();
-        // Each snap creates its own clock. While a clock is running, it overwrites
+        // Each snap creates its own clock. While it is the latest and running, it overwrites
         // _currentRotation on every tick.
+        _snapClock = clock;
         clock.CurrentTimeInvalidated += (_, _) =>
         {
-            if (clock.CurrentProgress.HasValue)
+            if (clock == _snapClock && clock.CurrentProgress.HasValue)
             {
                 // The rotation is interpolated from the clock's progress (0 to 1) between the
                 // animation's From and To values. No property is animated; the handler writes
@@ -371,8 +377,9 @@ public class RolodexWheelControl : UserControl
         _lastMousePosition = e.GetPosition(this);
         _lastUpdateTime = DateTime.Now;
         // Clearing velocity on press stops any coasting, so the wheel does not keep turning under
-        // the pointer.
+        // the pointer, and a snap still running no longer moves the wheel.
         _velocity = 0;
+        _snapClock = null;
         // Capturing the mouse keeps move and button-up events arriving even if the pointer leaves
         // the control mid-drag.
         CaptureMouse();
@@ -380,12 +387,13 @@ public class RolodexWheelControl : UserControl
 
     private void OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        // Every release snaps to the nearest card, even a press with no movement.
+        // A slow release, even a press with no movement, snaps to the nearest card at once; a fast
+        // one coasts first, and OnRendering snaps once the speed drops below 0.5.
         _isDragging = false;
         ReleaseMouseCapture();
         
         // Snap to nearest card
-        FindAndSelectNearestCard();
+        if (Math.Abs(_velocity) < 0.5) FindAndSelectNearestCard();
     }
 
     private void OnMouseMove(object sender, MouseEventArgs e)
