@@ -22,7 +22,7 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void Load_ReadsValuesFromFile_AndFallsBackOnBrokenFile()
+    public void Load_ReadsValuesFromFile_AndKeepsBrokenFile()
     {
         var service = new SettingsService(_folder);
         File.WriteAllText(service.SettingsFilePath,
@@ -35,11 +35,10 @@ public class SettingsTests : IDisposable
         Assert.Equal("Debug", settings.Diagnostics.Logging.Level);
         Assert.Equal(new List<int> { 3 }, settings.Filters.LastUsed.PresetsDays);
 
-        File.WriteAllText(service.SettingsFilePath, "{ not json");
-        var fallback = service.Load();
+        File.WriteAllText(service.SettingsFilePath, """{ "ai": { "enabled": true }, "ui": { "sound": { "volume": "høy" } } }""");
 
-        Assert.False(fallback.AI.Enabled);
-        Assert.Contains("\"ai\"", File.ReadAllText(service.SettingsFilePath));
+        Assert.Throws<InvalidOperationException>(() => service.Load());
+        Assert.Contains("\"høy\"", File.ReadAllText(service.SettingsFilePath));
     }
 
     [Fact]

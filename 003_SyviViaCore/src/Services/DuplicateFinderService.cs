@@ -147,8 +147,9 @@ public class DuplicateFinderService
 
     private double ComparePhones(List<ContactPhone> phones1, List<ContactPhone> phones2)
     {
-        var numbers1 = phones1.Select(p => NormalizePhone(p.Number)).ToHashSet();
-        var numbers2 = phones2.Select(p => NormalizePhone(p.Number)).ToHashSet();
+        // Numbers with no digits are left out, so two blank entries are no match.
+        var numbers1 = phones1.Select(p => NormalizePhone(p.Number)).Where(n => n.Length > 0).ToHashSet();
+        var numbers2 = phones2.Select(p => NormalizePhone(p.Number)).Where(n => n.Length > 0).ToHashSet();
 
         var intersection = numbers1.Intersect(numbers2).Count();
         if (intersection == 0) return 0;
@@ -160,8 +161,8 @@ public class DuplicateFinderService
 
     private double CompareEmails(List<ContactEmail> emails1, List<ContactEmail> emails2)
     {
-        var addresses1 = emails1.Select(e => e.Address.ToLowerInvariant().Trim()).ToHashSet();
-        var addresses2 = emails2.Select(e => e.Address.ToLowerInvariant().Trim()).ToHashSet();
+        var addresses1 = emails1.Select(e => e.Address.ToLowerInvariant().Trim()).Where(a => a.Length > 0).ToHashSet();
+        var addresses2 = emails2.Select(e => e.Address.ToLowerInvariant().Trim()).Where(a => a.Length > 0).ToHashSet();
 
         var intersection = addresses1.Intersect(addresses2).Count();
         if (intersection == 0) return 0;

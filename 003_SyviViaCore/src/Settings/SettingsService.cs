@@ -35,7 +35,8 @@ public class SettingsService
     }
 
     /// <summary>
-    /// Loads settings from file. Creates default settings if file doesn't exist.
+    /// Loads settings from file. Creates default settings if file doesn't exist; a file that
+    /// can't be read or parsed is left as it is and reported to the caller.
     /// </summary>
     public AppSettings Load()
     {
@@ -52,17 +53,14 @@ public class SettingsService
         {
             var json = File.ReadAllText(_settingsFilePath);
             var settings = JsonSerializer.Deserialize<AppSettings>(json, _jsonOptions);
-            // A file containing JSON "null" yields defaults but, unlike the other fallbacks, is
-            // not overwritten.
+            // A file containing JSON "null" yields defaults and is not overwritten.
             return settings ?? new AppSettings();
         }
-        catch
+        catch (Exception ex)
         {
-            // Any read or parse error replaces the existing file with defaults, discarding its
-            // contents.
-            var defaultSettings = new AppSettings();
-            Save(defaultSettings);
-            return defaultSettings;
+            // A read or parse error keeps the user's file untouched: a locked file can be read
+            // on the next try, and a malformed value can be corrected where the message points.
+            throw new InvalidOperationException($"Kunne ikke lese innstillingene i {_settingsFilePath}: {ex.Message}", ex);
         }
     }
 

@@ -278,9 +278,9 @@ public class PerformanceLogger : IDisposable
         if (_disposed) return;
         _disposed = true;
 
-        // The timer is stopped before the final flush so queued entries are written once more on
-        // shutdown.
+        // The timer is stopped before the final flushes, which run until the queue is empty, so
+        // every queued entry is written on shutdown.
         _flushTimer.Dispose();
-        FlushInternal();
+        while (!_pendingEntries.IsEmpty) FlushInternal();
     }
 }
