@@ -50,7 +50,8 @@ public class DedupeTests
         var exact = matches[0];
         Assert.Equal((MatchType.ExactMatch, 1.0), (exact.MatchType, exact.Confidence));
         Assert.Same(saved, Assert.Single(exact.ExistingMatches));
-        Assert.Single(matches);
+        Assert.Equal(2, matches.Count);
+        Assert.Equal((MatchType.StrongMatch, 0.25), (matches[1].MatchType, matches[1].Confidence));
     }
 
     [Fact]

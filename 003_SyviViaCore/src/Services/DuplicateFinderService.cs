@@ -221,7 +221,9 @@ public class DuplicateFinderService
         // Fjern alt som ikke er siffer
         var digits = new string(phone.Where(char.IsDigit).ToArray());
 
-        // Fjern landkode hvis de finnes (47 for Norge)
+        // Fjern landkode hvis de finnes (47 for Norge), også skrevet med 00 foran
+        if (digits.StartsWith("0047"))
+            digits = digits[2..];
         if (digits.StartsWith("47") && digits.Length > 8)
             digits = digits[2..];
 

@@ -22,8 +22,10 @@ public class DedupeEngine
         // Base nøkkel på normalisert navn + primær kommunikasjonsmetode
         var normalizedName = NormalizeName(contact.FullName);
         
-        // Velg primær kommunikasjonsmetode: privat e-post og mobil først
+        // Velg primær kommunikasjonsmetode: privat e-post og mobil først. Blank entries identify
+        // nobody and are passed over, here and in FindDuplicates.
         var primaryEmail = contact.Emails
+            .Where(e => NormalizeEmail(e.Address).Length > 0)
             .OrderBy(e => e.Type == EmailType.Personal ? 0 : 1)
             .FirstOrDefault();
 
@@ -40,6 +42,7 @@ public class DedupeEngine
         // Phone is used only when the contact has no e-mail at all. A contact with an e-mail and a
         // phone never gets a phone-based dedupe key.
         var primaryPhone = contact.Phones
+            .Where(p => NormalizePhone(p.Number).Length > 0)
             .OrderBy(p => p.Type == PhoneType.Mobile ? 0 : 1)
             .FirstOrDefault();
         
@@ -49,8 +52,8 @@ public class DedupeEngine
             return $"{normalizedName}|phone:{normalizedPhone}";
         }
         
-        // Two contacts with empty or title-only names and no e-mail or phone both get "|name_only"
-        // and collide. FindInternalDuplicates then groups them.
+        // Contacts with empty or title-only names and no e-mail or phone all get "|name_only",
+        // which identifies nobody, so FindDuplicates and FindInternalDuplicates match none on it.
         return $"{normalizedName}|name_only";
     }
 
@@ -75,17 +78,17 @@ public class DedupeEngine
             existingByKey[key].Add(contact);
 
             // Legg til alternative nøkler for mer fuzzy matching
-            foreach (var email in contact.Emails)
+            foreach (var email in contact.Emails.Where(e => NormalizeEmail(e.Address).Length > 0))
             {
-                // An empty address normalises to "", so all contacts with blank e-mails share the
-                // key "email:" and match each other. The same holds for blank phones and "phone:".
+                // Blank addresses and phones are left out, or every contact with one would share
+                // the key "email:" or "phone:" and match the others.
                 var emailKey = $"email:{NormalizeEmail(email.Address)}";
                 if (!existingByKey.ContainsKey(emailKey))
                     existingByKey[emailKey] = new List<Contact>();
                 existingByKey[emailKey].Add(contact);
             }
 
-            foreach (var phone in contact.Phones)
+            foreach (var phone in contact.Phones.Where(p => NormalizePhone(p.Number).Length > 0))
             {
                 var phoneKey = $"phone:{NormalizePhone(phone.Number)}";
                 if (!existingByKey.ContainsKey(phoneKey))
@@ -103,14 +106,14 @@ public class DedupeEngine
             var matches = new HashSet<Contact>();
 
             // Sjekk perfekt match på nøkkel
-            if (existingByKey.TryGetValue(importedKey, out var keyMatches))
+            if (importedKey != "|name_only" && existingByKey.TryGetValue(importedKey, out var keyMatches))
             {
                 foreach (var match in keyMatches)
                     matches.Add(match);
             }
 
             // Sjekk email-basert matching
-            foreach (var email in importedContact.Contact.Emails)
+            foreach (var email in importedContact.Contact.Emails.Where(e => NormalizeEmail(e.Address).Length > 0))
             {
                 var emailKey = $"email:{NormalizeEmail(email.Address)}";
                 if (existingByKey.TryGetValue(emailKey, out var emailMatches))
@@ -121,7 +124,7 @@ public class DedupeEngine
             }
 
             // Sjekk telefon-basert matching
-            foreach (var phone in importedContact.Contact.Phones)
+            foreach (var phone in importedContact.Contact.Phones.Where(p => NormalizePhone(p.Number).Length > 0))
             {
                 var phoneKey = $"phone:{NormalizePhone(phone.Number)}";
                 if (existingByKey.TryGetValue(phoneKey, out var phoneMatches))
@@ -133,14 +136,18 @@ public class DedupeEngine
 
             if (matches.Count > 0)
             {
-                // Match type and confidence describe only matches.First(). HashSet order is not
-                // defined, so with several matches the scored contact is arbitrary.
+                // The best match comes first, by match type and then confidence; match type and
+                // confidence describe it.
+                var ordered = matches
+                    .OrderBy(m => DetermineMatchType(importedContact.Contact, m))
+                    .ThenByDescending(m => CalculateConfidence(importedContact.Contact, m))
+                    .ToList();
                 duplicates.Add(new DuplicateMatch
                 {
                     ImportedContact = importedContact,
-                    ExistingMatches = matches.ToList(),
-                    MatchType = DetermineMatchType(importedContact.Contact, matches.First()),
-                    Confidence = CalculateConfidence(importedContact.Contact, matches.First())
+                    ExistingMatches = ordered,
+                    MatchType = DetermineMatchType(importedContact.Contact, ordered[0]),
+                    Confidence = CalculateConfidence(importedContact.Contact, ordered[0])
                 });
             }
         }
@@ -166,7 +173,7 @@ public class DedupeEngine
         // Only the full dedupe key is compared within the batch. Two imported rows sharing a phone
         // but with different names are not grouped.
         return groups
-            .Where(kv => kv.Value.Count > 1)
+            .Where(kv => kv.Value.Count > 1 && kv.Key != "|name_only")
             .Select(kv => new InternalDuplicateGroup
             {
                 DedupeKey = kv.Key,
@@ -180,10 +187,10 @@ public class DedupeEngine
     /// </summary>
     private static MatchType DetermineMatchType(Contact imported, Contact existing)
     {
-        var sameEmail = imported.Emails.Any(ie => 
+        var sameEmail = imported.Emails.Any(ie => NormalizeEmail(ie.Address).Length > 0 &&
             existing.Emails.Any(ee => NormalizeEmail(ie.Address) == NormalizeEmail(ee.Address)));
             
-        var samePhone = imported.Phones.Any(ip => 
+        var samePhone = imported.Phones.Any(ip => NormalizePhone(ip.Number).Length > 0 &&
             existing.Phones.Any(ep => NormalizePhone(ip.Number) == NormalizePhone(ep.Number)));
             
         var sameName = NormalizeName(imported.FullName) == NormalizeName(existing.FullName);
@@ -214,11 +221,11 @@ public class DedupeEngine
         var sameName = NormalizeName(imported.FullName) == NormalizeName(existing.FullName);
         if (sameName) confidence += 0.4;
         
-        var sameEmail = imported.Emails.Any(ie => 
+        var sameEmail = imported.Emails.Any(ie => NormalizeEmail(ie.Address).Length > 0 &&
             existing.Emails.Any(ee => NormalizeEmail(ie.Address) == NormalizeEmail(ee.Address)));
         if (sameEmail) confidence += 0.35;
         
-        var samePhone = imported.Phones.Any(ip => 
+        var samePhone = imported.Phones.Any(ip => NormalizePhone(ip.Number).Length > 0 &&
             existing.Phones.Any(ep => NormalizePhone(ip.Number) == NormalizePhone(ep.Number)));
         if (samePhone) confidence += 0.25;
             
@@ -284,13 +291,15 @@ public class DedupeEngine
     /// </summary>
     public static string NormalizePhone(string? phone)
     {
-        // Only 9-digit numbers with a leading 0 and 10-digit numbers starting with 47 are
-        // shortened. "0047 12345678" gives "004712345678" (12 digits) and stays as it is, so it
-        // does not match "+47 12345678".
+        // The international prefix 00 is dropped, then only 9-digit numbers with a leading 0 and
+        // 10-digit numbers starting with 47 are shortened, so "0047 12345678" and "+47 12345678"
+        // both give "12345678".
         if (string.IsNullOrWhiteSpace(phone)) return string.Empty;
         
         // Fjern alle ikke-siffer
         var digits = System.Text.RegularExpressions.Regex.Replace(phone, @"\D", "");
+        if (digits.StartsWith("00"))
+            digits = digits[2..];
         
         // Norsk format: fjern 0 prefix og normaliser til 8 siffer
         if (digits.StartsWith("0") && digits.Length == 9)
@@ -304,13 +313,13 @@ public class DedupeEngine
     }
 
     /// <summary>
-    /// FormD splits letters such as "é" into base letter plus combining mark, and the mark is
-    /// dropped. Letters with no decomposition, like "ø" and "æ", survive FormD and are mapped by
-    /// the switch instead.
+    /// The switch maps Norwegian and German letters on the composed text, so "ä" becomes "ae";
+    /// then FormD splits the rest, such as "é", into base letter plus combining mark, and the
+    /// mark is dropped.
     /// </summary>
     private static string RemoveDiacritics(string text)
     {
-        var normalized = text.Normalize(NormalizationForm.FormD);
+        var normalized = text.Normalize(NormalizationForm.FormC);
         var builder = new StringBuilder();
         
         foreach (var c in normalized)
@@ -329,13 +338,12 @@ public class DedupeEngine
                     'ß' => "ss",
                     _ => c.ToString()
                 };
-                // "ä" and "ö" decompose under FormD, so their base letters arrive here and the "ä"
-                // and "ö" cases never match. "ä" ends up as "a", not "ae".
                 builder.Append(replacement);
             }
         }
         
-        return builder.ToString();
+        return new string(builder.ToString().Normalize(NormalizationForm.FormD)
+            .Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark).ToArray());
     }
 
 }
