@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Windows;
 using Microsoft.Data.Sqlite;
@@ -117,10 +116,9 @@ public partial class App : Application
             InitializeDatabase();
 
             // Initialiser AI provider
-            var aiEnabled = Settings.AI.Enabled;
             // The provider is created even when AI is disabled, with the enabled flag passed
             // along, so AIProvider is never left null after a successful startup.
-            AIProvider = AIProviderFactory.Create(Settings.AI.Provider, aiEnabled);
+            AIProvider = AIProviderFactory.Create(Settings.AI.Provider, Settings.AI.Enabled);
             Logger.Info($"AI provider initialisert: {Settings.AI.Provider} (Enabled: {Settings.AI.Enabled})");
 
             // Initialiser VisualEffects

@@ -60,11 +60,8 @@ namespace SyviVia.App.Views
 
         private void UpdateVisibility()
         {
-            // The animations setting is read but not used; both sides switch instantly by
-            // visibility.
-            _ = App.Settings.Ui.Animations.Enabled;
-            // Exactly one side is visible at a time; both borders share the same Grid cell and
-            // would overlap otherwise.
+            // Both sides switch instantly by visibility. Exactly one side is visible at a time; both
+            // borders share the same Grid cell and would overlap otherwise.
             FrontSide.Visibility = _showingFront ? Visibility.Visible : Visibility.Collapsed;
             BackSide.Visibility = _showingFront ? Visibility.Collapsed : Visibility.Visible;
         }

@@ -118,15 +118,13 @@ namespace SyviVia.App.Views
                     Margin = new Thickness(8, 2, 8, 2)
                 };
 
-                // Per-iteration copy captured by the handlers below.
-                var tagCopy = tag;
                 checkbox.Checked += (s, ev) =>
                 {
                     // The guard keeps the list free of case-variant duplicates and skips a
                     // needless FilterChanged.
-                    if (!_currentFilter.Tags.Contains(tagCopy, StringComparer.OrdinalIgnoreCase))
+                    if (!_currentFilter.Tags.Contains(tag, StringComparer.OrdinalIgnoreCase))
                     {
-                        _currentFilter.Tags.Add(tagCopy);
+                        _currentFilter.Tags.Add(tag);
                         OnFilterChanged();
                     }
                 };
@@ -134,7 +132,7 @@ namespace SyviVia.App.Views
                 checkbox.Unchecked += (s, ev) =>
                 {
                     // Removes every case variant, unlike the chip's Remove, which matches exactly.
-                    _currentFilter.Tags.RemoveAll(t => string.Equals(t, tagCopy, StringComparison.OrdinalIgnoreCase));
+                    _currentFilter.Tags.RemoveAll(t => string.Equals(t, tag, StringComparison.OrdinalIgnoreCase));
                     OnFilterChanged();
                 };
 
@@ -193,20 +191,19 @@ namespace SyviVia.App.Views
                     Margin = new Thickness(8, 4, 8, 4)
                 };
 
-                var statusCopy = status;
                 checkbox.Checked += (s, ev) =>
                 {
                     // Same duplicate guard as for tags; statuses compare by value.
-                    if (!_currentFilter.Statuses.Contains(statusCopy))
+                    if (!_currentFilter.Statuses.Contains(status))
                     {
-                        _currentFilter.Statuses.Add(statusCopy);
+                        _currentFilter.Statuses.Add(status);
                         OnFilterChanged();
                     }
                 };
 
                 checkbox.Unchecked += (s, ev) =>
                 {
-                    _currentFilter.Statuses.Remove(statusCopy);
+                    _currentFilter.Statuses.Remove(status);
                     OnFilterChanged();
                 };
 
@@ -266,8 +263,7 @@ namespace SyviVia.App.Views
                     Margin = new Thickness(8, 4, 8, 4)
                 };
 
-                var daysCopy = days;
-                radio.Checked += (s, ev) => { _currentFilter.LastUsedWithinDays = daysCopy; OnFilterChanged(); };
+                radio.Checked += (s, ev) => { _currentFilter.LastUsedWithinDays = days; OnFilterChanged(); };
                 panel.Children.Add(radio);
             }
 

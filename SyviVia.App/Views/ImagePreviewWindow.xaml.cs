@@ -70,7 +70,7 @@ namespace SyviVia.App.Views
             // Fill filling that box.
             PreviewImage.Width = _bitmap.PixelWidth * _zoomLevel;
             PreviewImage.Height = _bitmap.PixelHeight * _zoomLevel;
-            ZoomText.Text = $"Zoom: {(_zoomLevel):P0}";
+            ZoomText.Text = $"Zoom: {_zoomLevel:P0}";
         }
 
         private void FitToWindow()
@@ -95,7 +95,7 @@ namespace SyviVia.App.Views
             // The smaller scale fits both sides: a 1000 × 2000 image in 860 × 560 gives min(0.86,
             // 0.28) = 0.28.
             _zoomLevel = Math.Min(scaleX, scaleY);
-            _zoomLevel = Math.Max(MinZoom, Math.Min(5.0, _zoomLevel));
+            _zoomLevel = Math.Max(MinZoom, Math.Min(MaxZoom, _zoomLevel));
 
             UpdateZoom();
         }

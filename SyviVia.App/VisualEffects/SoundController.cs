@@ -13,7 +13,7 @@ public class SoundController : ISoundController
     private readonly Func<SoundSettings> _getSettings;
     private readonly Action<string>? _logger;
     private readonly string _soundsPath;
-    private System.Windows.Media.MediaPlayer? _mediaPlayer;
+    private MediaPlayer? _mediaPlayer;
     
     public SoundController(Func<SoundSettings> getSettings, Action<string>? logger = null)
     {
@@ -124,8 +124,8 @@ public class SoundController : ISoundController
             
             // The field holds only the latest player; each call creates a new one, so overlapping
             // sounds can play at once, and each closes itself when its sound ends.
-            _mediaPlayer = new System.Windows.Media.MediaPlayer();
-            _mediaPlayer.MediaEnded += (player, _) => ((System.Windows.Media.MediaPlayer)player!).Close();
+            _mediaPlayer = new MediaPlayer();
+            _mediaPlayer.MediaEnded += (player, _) => ((MediaPlayer)player!).Close();
             _mediaPlayer.Open(new Uri(filePath, UriKind.Absolute));
             // Volume is clamped to 0–1, the range MediaPlayer accepts.
             _mediaPlayer.Volume = Volume;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using SyviVia.Core.Domain;
-using SP = System;
 
 namespace SyviVia.App.Controls.Rolodex3D;
 
@@ -50,7 +49,7 @@ public class RolodexCard3D
         group.Children.Add(edgeModel);
 
         // Favorite clip (gold)
-        if (Contact.IsFavorite == true)
+        if (Contact.IsFavorite)
         {
             var clipMesh = CreateFavoriteClip();
             group.Children.Add(clipMesh);
@@ -274,7 +273,7 @@ public class RolodexCard3D
         grid.Children.Add(stackPanel);
 
         // Favorite clip visual
-        if (contact.IsFavorite == true)
+        if (contact.IsFavorite)
         {
             var clipBlock = new System.Windows.Controls.TextBlock
             {
@@ -304,20 +303,20 @@ public class RolodexCard3D
     {
         // Angles are in degrees; the card's slot angle plus the wheel's rotation gives its place
         // on the rim, e.g. 30 + 60 = 90 degrees, which converts to about 1.571 radians.
-        var angle = (AngleOnWheel + currentRotation);
-        var rad = angle * SP.Math.PI / 180.0;
+        var angle = AngleOnWheel + currentRotation;
+        var rad = angle * Math.PI / 180.0;
 
-        var y = 0.0;
-        var z = wheelRadius * SP.Math.Sin(rad);
-        var x = wheelRadius * SP.Math.Cos(rad);
+        var x = 0.0;
+        var y = wheelRadius * Math.Sin(rad);
+        var z = wheelRadius * Math.Cos(rad);
 
         var transform = new Transform3DGroup();
         // The card is first tilted about the same X axis by the negative of its wheel angle, then
         // translated; with this order the card turns before it is moved onto the rim.
-        transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(angle))));
+        transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -angle)));
         // The rim position goes into Y and Z, so the wheel turns about the X axis; at 90 degrees
         // with radius 5 the card sits at (0, 5, 0).
-        transform.Children.Add(new TranslateTransform3D(y, z, x));
+        transform.Children.Add(new TranslateTransform3D(x, y, z));
 
         Visual.Transform = transform;
     }

@@ -23,10 +23,13 @@ public class RolodexWheelControl : UserControl
     // Wheel parameters
     private const double WheelRadius = 5.0;
     /// <summary>
-    /// This value serves two roles: it is the angle in degrees between neighbouring cards in
-    /// SetContacts, and it is the camera's distance along Z in the constructor.
+    /// The angle in degrees between neighbouring cards in SetContacts.
     /// </summary>
     private const double CardSpacing = 15.0;
+    /// <summary>
+    /// The camera's distance from the wheel's centre along Z.
+    /// </summary>
+    private const double CameraDistance = 15.0;
     
     // Animation state
     private double _currentRotation;
@@ -72,7 +75,7 @@ public class RolodexWheelControl : UserControl
         // Setup camera to look at the wheel from the side
         _viewport.Camera = new PerspectiveCamera
         {
-            Position = new Point3D(0, 0, CardSpacing),
+            Position = new Point3D(0, 0, CameraDistance),
             LookDirection = new Vector3D(0, 0, -1),
             UpDirection = new Vector3D(0, 1, 0),
             FieldOfView = 45
