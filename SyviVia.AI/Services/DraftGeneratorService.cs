@@ -30,22 +30,22 @@ public class DraftGeneratorService
                 break;
                 
             case DraftPurpose.FollowUp:
-                subject = $"Oppfølging av vår samtale";
+                subject = "Oppfølging av vår samtale";
                 body = GenerateFollowUpBody(firstName, contact.Company, tone, context);
                 break;
                 
             case DraftPurpose.Introduction:
-                subject = $"Hyggelig å hilse på deg";
+                subject = "Hyggelig å hilse på deg";
                 body = GenerateIntroductionBody(firstName, contact.Company, tone, context);
                 break;
                 
             case DraftPurpose.ThankYou:
-                subject = $"Takk for møtet";
+                subject = "Takk for møtet";
                 body = GenerateThankYouBody(firstName, contact.Company, tone, context);
                 break;
                 
             case DraftPurpose.Birthday:
-                subject = $"Gratulerer med dagen! 🎂";
+                subject = "Gratulerer med dagen! 🎂";
                 body = GenerateBirthdayBody(firstName, tone);
                 break;
                 

@@ -107,7 +107,7 @@ public class DuplicateFinderService
             var companyScore = CompareFuzzy(a.Company, b.Company);
             if (companyScore > 0.8)
             {
-                reasons.Add($"Samme firma");
+                reasons.Add("Samme firma");
                 // Above the 0.8 cut-off the company score adds at most 0.1.
                 score += companyScore * 0.1;
             }

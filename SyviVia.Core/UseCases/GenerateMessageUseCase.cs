@@ -90,10 +90,10 @@ public class GenerateMessageUseCase
         // Only whether a phone or email exists is passed on, and only the kind that matches the
         // message type.
         if (messageType == MessageType.SMS && contact.Phones.Count > 0)
-            parts.Add($"Har telefon: Ja");
+            parts.Add("Har telefon: Ja");
         
         if (messageType == MessageType.Email && contact.Emails.Count > 0)
-            parts.Add($"Har e-post: Ja");
+            parts.Add("Har e-post: Ja");
         
         if (contact.LastUsedUtc.HasValue)
         {

@@ -40,7 +40,7 @@ public class SummarizeContactUseCase
         // The request is audited before the provider call, so a provider that throws still leaves
         // a request record with no matching response.
         await LogAuditEventAsync(AuditEventKind.AIRequest, contact.Id,
-            $"Summarize contact", request);
+            "Summarize contact", request);
 
         // A thrown exception from the provider propagates to the caller; only failures reported
         // through response.Success are audited and returned as a result.
