@@ -5,14 +5,14 @@ namespace SyviVia.Integrations.Import;
 // ==============================================================================
 
 /// <summary>
-/// Represents how a match was determined between incoming data and catalog.
+/// Represents how a match was determined between an imported contact and a saved one.
 /// </summary>
 public enum MatchType
 {
-    /// <summary>Exact match on organization number (normalized).</summary>
+    /// <summary>Same name, e-mail and phone.</summary>
     ExactMatch,
     
-    /// <summary>Strong match based on multiple factors (e.g. email + domain).</summary>
+    /// <summary>Shared e-mail or phone.</summary>
     StrongMatch,
     
     /// <summary>Name-only match - weakest signal, requires user review.</summary>
@@ -30,7 +30,7 @@ public enum DedupeMode
     /// <summary>Require user to make a decision for each duplicate.</summary>
     RequireUserChoice,
     
-    /// <summary>Skip any rows that have matches in the catalog.</summary>
+    /// <summary>Skip any rows that match saved contacts.</summary>
     SkipDuplicates,
     
     /// <summary>Import all rows as new, even if duplicates exist.</summary>
@@ -48,13 +48,13 @@ public enum DuplicateAction
     /// <summary>Skip this row entirely.</summary>
     Skip,
     
-    /// <summary>Import as a new separate company.</summary>
+    /// <summary>Import as a new separate contact.</summary>
     ImportAsNew,
     
-    /// <summary>Merge with the matched catalog company.</summary>
+    /// <summary>Merge with the matched saved contact.</summary>
     Merge,
     
-    /// <summary>Replace the matched company with the incoming data.</summary>
+    /// <summary>Replace the matched contact with the incoming data.</summary>
     Replace
 }
 
