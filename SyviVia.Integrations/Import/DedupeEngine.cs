@@ -187,11 +187,9 @@ public class DedupeEngine
     /// </summary>
     private static MatchType DetermineMatchType(Contact imported, Contact existing)
     {
-        var sameEmail = imported.Emails.Any(ie => NormalizeEmail(ie.Address).Length > 0 &&
-            existing.Emails.Any(ee => NormalizeEmail(ie.Address) == NormalizeEmail(ee.Address)));
+        var sameEmail = SharesEmail(imported, existing);
             
-        var samePhone = imported.Phones.Any(ip => NormalizePhone(ip.Number).Length > 0 &&
-            existing.Phones.Any(ep => NormalizePhone(ip.Number) == NormalizePhone(ep.Number)));
+        var samePhone = SharesPhone(imported, existing);
             
         var sameName = NormalizeName(imported.FullName) == NormalizeName(existing.FullName);
         
@@ -221,16 +219,28 @@ public class DedupeEngine
         var sameName = NormalizeName(imported.FullName) == NormalizeName(existing.FullName);
         if (sameName) confidence += 0.4;
         
-        var sameEmail = imported.Emails.Any(ie => NormalizeEmail(ie.Address).Length > 0 &&
-            existing.Emails.Any(ee => NormalizeEmail(ie.Address) == NormalizeEmail(ee.Address)));
+        var sameEmail = SharesEmail(imported, existing);
         if (sameEmail) confidence += 0.35;
         
-        var samePhone = imported.Phones.Any(ip => NormalizePhone(ip.Number).Length > 0 &&
-            existing.Phones.Any(ep => NormalizePhone(ip.Number) == NormalizePhone(ep.Number)));
+        var samePhone = SharesPhone(imported, existing);
         if (samePhone) confidence += 0.25;
             
         return Math.Round(confidence, 2);
     }
+
+    /// <summary>
+    /// Whether the contacts share an e-mail address; blank addresses identify nobody.
+    /// </summary>
+    private static bool SharesEmail(Contact imported, Contact existing) =>
+        imported.Emails.Any(ie => NormalizeEmail(ie.Address).Length > 0 &&
+            existing.Emails.Any(ee => NormalizeEmail(ie.Address) == NormalizeEmail(ee.Address)));
+
+    /// <summary>
+    /// Whether the contacts share a phone number; blank numbers identify nobody.
+    /// </summary>
+    private static bool SharesPhone(Contact imported, Contact existing) =>
+        imported.Phones.Any(ip => NormalizePhone(ip.Number).Length > 0 &&
+            existing.Phones.Any(ep => NormalizePhone(ip.Number) == NormalizePhone(ep.Number)));
 
     /// <summary>
     /// Normaliserer navn for konsistent matching.
